@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+
+namespace EffTest
+{
+    public class SolutionInfo
+    {
+        public string Mistake = "";
+        public string Steps = "";
+    }
+}
