@@ -153,6 +153,11 @@ internal static class Chk {
     }
 }
 
+// one question's rule checked against what the student did in Word or Excel
+public interface IChecker {
+    bool Run(Dictionary<string, object> check, out string note);
+}
+
 // checks Word rules against an open document
 public class WordChecker : IChecker {
     object doc;
@@ -377,6 +382,8 @@ public class WordChecker : IChecker {
             default: {
                 bool known;
                 bool ok = WordExtra.TryRun(doc, ex, c, type, out note, out known);
+                if (known) return ok;
+                ok = NewWordChecks.TryRun(doc, ex, c, type, out note, out known);
                 if (known) return ok;
                 note = "unknown rule: " + type; return false;
             }

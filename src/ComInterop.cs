@@ -60,6 +60,22 @@ namespace EffTest
         }
     }
 
+    // IMessageFilter, the COM interface CoRegisterMessageFilter takes.
+    [ComImport, Guid("00000016-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    internal interface IOleMessageFilterNative
+    {
+        [PreserveSig] int HandleInComingCall(int dwCallType, IntPtr hTaskCaller, int dwTickCount, IntPtr lpInterfaceInfo);
+        [PreserveSig] int RetryRejectedCall(IntPtr hTaskCallee, int dwTickCount, int dwRejectType);
+        [PreserveSig] int MessagePending(IntPtr hTaskCallee, int dwTickCount, int dwPendingType);
+    }
+
+    // An object that answers late-bound calls itself instead of through reflection or COM.
+    public interface IDispatchLike
+    {
+        object Invoke(string name, object[] args);
+        void Assign(string name, object value);
+    }
+
     public class OfficeBusyException : Exception
     {
         public OfficeBusyException(string m) : base(m) { }
@@ -139,6 +155,13 @@ namespace EffTest
         }
 
         public static int Retries = 40;
+
+        // Word constants (WdBorderType, WdParagraphAlignment, WdColorIndex, WdUnderline).
+        public const int wdBorderTop = -1, wdBorderLeft = -2, wdBorderBottom = -3, wdBorderRight = -4;
+        public const int wdAlignLeft = 0, wdAlignCenter = 1, wdAlignRight = 2, wdAlignJustify = 3;
+        public const int wdYellow = 7;
+        public const int wdUnderlineSingle = 1, wdUnderlineWords = 2, wdUnderlineDouble = 3, wdUnderlineDotted = 4,
+            wdUnderlineThick = 6, wdUnderlineDash = 7, wdUnderlineWavy = 11;
 
         public static int I(object v)
         {

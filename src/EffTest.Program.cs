@@ -28,8 +28,8 @@ namespace EffTest
                     string saved = LicenseStore.Load();
                     if (ServerLicense.IsServer(saved))
                         EffServer.Activation("release", ServerLicense.KeyOf(saved), LicenseCore.GetMachineId(), 20000);
-                    else if (saved.Length > 0 && KeyDelivery.ServerUrl.Length > 0)
-                        OnlineCheck.Call(KeyDelivery.ServerUrl, "release", saved, LicenseCore.GetMachineId(), 20000);
+                    else if (saved.Length > 0 && Branding.ServerUrl.Length > 0)
+                        OnlineCheck.Call(Branding.ServerUrl, "release", saved, LicenseCore.GetMachineId(), 20000);
                 }
                 catch { }
                 LicenseStore.RemoveAllUsers();
@@ -46,6 +46,7 @@ namespace EffTest
                 if (welcome.ShowDialog() != DialogResult.OK) return 0;
             }
 
+            HomeForm.StartChain = LiveFlow.FindRecentHandoff();
             Application.Run(new HomeForm(lic));
             OleMessageFilter.Revoke();
             return 0;

@@ -112,6 +112,9 @@ public static class WordSetup {
                 try { Com.Set(wm, "Left", -999995f); Com.Set(wm, "Top", -999995f); } catch { }
                 break;
             }
+            default:
+                NewWordChecks.Setup(app, doc, op);
+                break;
         }
     }
 }
@@ -142,6 +145,9 @@ public static class ExcelSetup {
                 Com.Set(ps, "CenterHeader", J.S(op, "text", ""));
                 break;
             }
+            default:
+                NewExcelChecks.Setup(ws, op);
+                break;
         }
     }
 }

@@ -304,6 +304,8 @@ namespace EffTest
             bool handled;
             bool res = ExcelExtra.TryRun(wb, ws, ex, r, type, out note, out handled);
             if (handled) return res;
+            res = NewExcelChecks.TryRun(wb, ws, ex, r, type, out note, out handled);
+            if (handled) return res;
             note = "unknown rule: " + type;
             return false;
         }

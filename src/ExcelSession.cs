@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
+using Microsoft.VisualBasic;
 
 namespace EffTest
 {
@@ -37,9 +38,8 @@ namespace EffTest
 
         public override void Start(Exercise ex)
         {
-            Type t = Type.GetTypeFromProgID("Excel.Application");
-            if (t == null) throw new Exception("Microsoft Excel is not installed on this computer.");
-            app = Activator.CreateInstance(t);                      // attached, NOT visible yet
+            try { app = Interaction.CreateObject("Excel.Application"); }   // attached, NOT visible yet
+            catch (Exception e) when (!Com.IsBusy(e)) { throw new Exception("Microsoft Excel is not installed on this computer."); }
             try { Com.Set(app, "ScreenUpdating", false); }          // no flicker while building
             catch { }
             try { Com.Set(app, "DisplayAlerts", false); }           // no Save/Don't-Save prompt while building

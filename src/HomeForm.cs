@@ -674,6 +674,16 @@ namespace EffTest
             liveTimer.Interval = nextIn <= 90 ? 5000 : 45000;
             if (busyTest || LiveFlow.Busy)
                 return;
+            // A session the institute starts automatically opens once by itself.
+            foreach (LiveSession s in EffLive.Sessions)
+            {
+                if (s.Auto != 1) continue;
+                if (!(LiveFlow.CanStartWord(s) || LiveFlow.CanResume(s))) continue;
+                if (livePrompted.Contains(s.Id)) continue;
+                livePrompted.Add(s.Id);
+                StartLive(s, true);
+                break;
+            }
         }
 
         void Reload()

@@ -33,20 +33,20 @@ namespace EffTest
             if (en != null && !(o is string)) foreach (var v in en) r.Add(v);
             return r;
         }
-        public static string S(Dictionary<string, object> d, string k, string def)
+        public static string S(Dictionary<string, object> d, string k, string def = "")
         {
             if (d == null || !d.ContainsKey(k) || d[k] == null) return def;
             // Invariant culture, so a number 2.5 becomes "2.5" on any locale.
             return Convert.ToString(d[k], CultureInfo.InvariantCulture);
         }
-        public static double N(Dictionary<string, object> d, string k, double def)
+        public static double N(Dictionary<string, object> d, string k, double def = 0)
         {
             if (d == null || !d.ContainsKey(k) || d[k] == null) return def;
             // A numeric string such as "12" converts; text such as "abc" throws inside and returns
             // def.
             try { return Convert.ToDouble(d[k], CultureInfo.InvariantCulture); } catch { return def; }
         }
-        public static bool B(Dictionary<string, object> d, string k, bool def)
+        public static bool B(Dictionary<string, object> d, string k, bool def = false)
         {
             if (d == null || !d.ContainsKey(k) || d[k] == null) return def;
             // Only a real bool counts; the string "true" returns def.

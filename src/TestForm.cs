@@ -231,6 +231,7 @@ namespace EffTest
         private bool OpenOfficeWithRetry(string app, out Exception last)
         {
             last = null;
+            OfficeGraphics.Disable();
             for (int attempt = 1; attempt <= 6; attempt++)
             {
                 try
@@ -420,6 +421,7 @@ namespace EffTest
             {
                 try { session.Close(); } catch { }
                 session = null;
+                OfficeGraphics.Restore();
             }
         }
 

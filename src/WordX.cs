@@ -5,6 +5,9 @@ using System.Text;
 
 namespace EffTest
 {
+    // Word's field type codes (WdFieldType) that the page number and date checks look for.
+    internal enum WdField { DATE = 31, TIME = 32, PAGE = 33 }
+
     // ---------------- Word checks -----------------------------------------
     internal class WordX
     {
