@@ -45,6 +45,7 @@ namespace EffTest.Tests
         {
             var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
             var opened = new List<Form>();
+            Exception failed = null;
             var watch = Stopwatch.StartNew();
             var t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += delegate
@@ -54,22 +55,26 @@ namespace EffTest.Tests
                     if (seen.Contains(f) || !f.Visible) continue;
                     seen.Add(f);
                     opened.Add(f);
-                    onWindow(f);
+                    try { onWindow(f); }
+                    catch (Exception e) { if (failed == null) failed = e; }
                 }
-                if (watch.Elapsed.TotalSeconds > 60)   // never hang: close whatever is left
-                    foreach (Form f in opened) if (!f.IsDisposed) f.Close();
+                if (failed != null || watch.Elapsed.TotalSeconds > 60)   // never hang: end every window
+                    Application.Exit();
             };
             t.Start();
             try { step(); }
             finally { t.Stop(); t.Dispose(); }
+            if (failed != null) throw new Exception("a window's step failed", failed);
+            Assert.True(watch.Elapsed.TotalSeconds <= 60, "the windows did not close in time");
             return opened;
         }
 
-        /// <summary>Lets the program's queued work (BeginInvoke, timers) run for a while.</summary>
-        public static void Pump(int ms)
+        /// <summary>Runs an action once the current window's own loop has ended.</summary>
+        public static void Later(Action act)
         {
-            var w = Stopwatch.StartNew();
-            while (w.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
+            var t = new System.Windows.Forms.Timer { Interval = 300 };
+            t.Tick += delegate { t.Stop(); t.Dispose(); act(); };
+            t.Start();
         }
 
         /// <summary>All the text a window shows, the message of a message box included.</summary>
