@@ -405,11 +405,9 @@ namespace OfficeStandIn
             app = a;
             Props["Name"] = "Book1";
             Props["Application"] = a;
-            Sheets = new Coll(Defaults, args => new Worksheet(this, "Sheet" + (SheetsCount() + 1)));
+            Sheets = new Coll(Defaults, args => new Worksheet(this, "Sheet" + (Sheets.Items.Count + 1)));
             Sheets.Items.Add(new Worksheet(this, "Sheet1"));
         }
-
-        int SheetsCount() { return Sheets.Items.Count; }
 
         protected override object Office(object v) { return v; }
 
