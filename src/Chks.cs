@@ -296,7 +296,7 @@ public class WordChecker : IChecker {
                 foreach (object i in idxs) {
                     object para = FindPara(Convert.ToInt32(i));
                     int lt = Com.I(Com.Get(Com.Get(Com.Get(para, "Range"), "ListFormat"), "ListType"));
-                    bool listed = kind == "numbered" ? (lt == 3 || lt == 4 || lt == 5) : (lt == 2 || lt == 1);
+                    bool listed = kind == "numbered" ? (lt == 3 || lt == 4 || lt == 5) : (lt == 2 || lt == 1 || lt == 6);
                     if (!listed) { note = "para " + Convert.ToString(i) + " is not a list"; return false; }
                 }
                 return true;

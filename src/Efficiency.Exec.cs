@@ -290,6 +290,10 @@ namespace EffTest
                     }
                 case "freeze":
                     {
+                        // The panes belong to a window and follow the sheet it shows, so the rule's
+                        // workbook and sheet are brought to the front first.
+                        Com.Call(wb, "Activate");
+                        Com.Call(ws, "Activate");
                         object win = Com.Get(App(), "ActiveWindow");
                         object sp = Com.Get(win, "FreezePanes");
                         bool on = Convert.ToBoolean(sp);

@@ -22,7 +22,7 @@ namespace EffTest
             try
             {
                 object w = Com.Get(app, "ActiveWindow");
-                return Com.I(Com.Get(w, "View")) == 3; /* xlPageBreakPreview */
+                return Com.I(Com.Get(w, "View")) == 2; /* xlPageBreakPreview */
             }
             catch { return false; }
         }

@@ -696,8 +696,10 @@ namespace EffTest
 
             wordList.SuspendLayout();
             excelList.SuspendLayout();
-            wordList.Controls.Clear();
-            excelList.Controls.Clear();
+            // The old rows are disposed (which takes them out of the lists), so their handles
+            // and Start subscriptions don't pile up over the session.
+            while (wordList.Controls.Count > 0) wordList.Controls[0].Dispose();
+            while (excelList.Controls.Count > 0) excelList.Controls[0].Dispose();
             // This must run before the loop: it refreshes lic, which decides each row's lock
             // flags.
             UpdateStatus();

@@ -197,7 +197,8 @@ namespace EffTest
 
             foreach (var q in J.L(d.ContainsKey("questions") ? d["questions"] : null))
             {
-                var qd = J.D(q);
+                var qd = J.D(q);   // a stray scalar/null entry in the "questions" list is skipped
+                if (qd == null) continue;
                 Question qq = new Question();
                 qq.Text = J.S(qd, "text", "");
                 // Each question is worth 1 mark when the JSON gives none.

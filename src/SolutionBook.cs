@@ -266,16 +266,18 @@ namespace EffTest
                     string formula;
                     if (fn.Equals("IF", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Pull the threshold and the two labels out of the question text.
-                        var nums = Regex.Match(q.Text ?? "", @"\d+"); var lab = Regex.Matches(q.Text ?? "", @"'([^']+)'");
+                        // Pull the threshold and the two labels out of the question text; a number
+                        // joined to letters is a cell's row (E2), not the threshold.
+                        var nums = Regex.Match(q.Text ?? "", @"(?<![A-Za-z$\d])\d+"); var lab = Regex.Matches(q.Text ?? "", @"'([^']+)'");
                         string w1 = lab.Count > 0 ? lab[0].Groups[1].Value : "Pass", w2 = lab.Count > 1 ? lab[1].Groups[1].Value : "Fail";
                         formula = "=IF(<total cell> >= " + (nums.Success ? nums.Value : "150") + ", \"" + w1 + "\", \"" + w2 + "\")";
                     }
-                    else formula = "=" + fn.ToUpperInvariant() + "(first cell:last cell)  - select the cells with the mouse";
+                    else if (fn.Length > 0) formula = "=" + fn.ToUpperInvariant() + "(first cell:last cell)  - select the cells with the mouse";
+                    else formula = "the formula that the question asks for, using cell references";
                     steps = Numbered("Click cell " + cell + ".",
                                  "Type the formula starting with the = sign:  " + formula,
                                  "Press Enter. " + (J.Has(c, "value") && !(J.Has(c, "expr") && ranksort) ? "The correct result is " + J.N(c, "value", 0).ToString("0.####", CultureInfo.InvariantCulture) + "." : "Check that the result is right for the data in that row."));
-                    common = "The answer was typed as a number instead of using the " + fn.ToUpperInvariant() + " function, the = sign was forgotten, or the wrong cell range was selected.";
+                    common = "The answer was typed as a number instead of using " + (fn.Length > 0 ? "the " + fn.ToUpperInvariant() + " function" : "a formula") + ", the = sign was forgotten, or the wrong cell range was selected.";
                     break;
                 }
                 case "cell_value":

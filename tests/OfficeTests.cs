@@ -91,6 +91,11 @@ namespace EffTest.Tests
             Assert.Contains("Right", seen[1]);
             Assert.Contains("Marks Obtained\n4\n", seen[2]);
             Assert.Equal(4, ResultStore.LoadAll()["excel01"].Score);
+
+            // the solution's IF formula takes its threshold from the text, not the target cell's row
+            Question iff = Q("{\"type\":\"cell_formula\",\"cell\":\"E2\",\"contains\":\"IF(\"}");
+            iff.Text = "In E2 show 'Pass' when the total is 150 or more, else 'Fail'.";
+            Assert.Contains("=IF(<total cell> >= 150, \"Pass\", \"Fail\")", SolutionBook.For(ex, iff).Steps);
         }
 
         [Fact]
