@@ -9,7 +9,7 @@ public static class ExcelExtra {
     public static bool TryRun(dynamic wb, dynamic ws, Exercise ex, Dictionary<string, object> c, string type, out string note, out bool handled) {
         note = "";
         handled = true;
-        var x = new ExcelX(wb, ws, ex);
+        var x = new ExcelExtraRules(wb, ws, ex);
         switch (type) {
             case "x_font": return x.Font(c, out note);
             case "x_fill": return x.Fill(c, out note);
@@ -24,10 +24,10 @@ public static class ExcelExtra {
     }
 }
 
-internal class ExcelX {
+internal class ExcelExtraRules {
     dynamic wb, ws;
     Exercise ex;
-    public ExcelX(dynamic b, dynamic s, Exercise e) { wb = b; ws = s; ex = e; }
+    public ExcelExtraRules(dynamic b, dynamic s, Exercise e) { wb = b; ws = s; ex = e; }
     dynamic Cell(string a) { return Com.Call(ws, "Range", a); }
 
     public bool Font(Dictionary<string, object> c, out string note) {

@@ -1,5 +1,5 @@
 /*
- * Routes a named check type to the matching method on a fresh NWX built from the document and
+ * Routes a named check type to the matching method on a fresh NewWordRules built from the document and
  * exercise, returning that method's pass result and note. It also carries out setup operations on
  * the document or application window before a test.
  */
@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 
 namespace EffTest {
-// Dispatches "nw_*" check types to the matching NWX rule.
+// Dispatches "nw_*" check types to the matching NewWordRules method.
 public static class NewWordChecks {
   // handled is false when this type isn't one of these checks
   public static bool TryRun(object doc, Exercise ex, Dictionary<string,object> c,
@@ -15,7 +15,7 @@ public static class NewWordChecks {
     // handled starts true, so every matched case reports handled and only the fallthrough below
     // resets it. note is always assigned before any return.
     note = ""; handled = true;
-    var x = new NWX(doc, ex);
+    var x = new NewWordRules(doc, ex);
     switch (type) {
       case "nw_all":    return x.All(c, out note);
       case "nw_text":   return x.Text(c, out note);

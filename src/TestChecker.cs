@@ -281,7 +281,7 @@ namespace EffTest
         {
             note = "";
             handled = true;
-            WordX X = new WordX(doc, ex);
+            WordExtraRules X = new WordExtraRules(doc, ex);
             switch (type)
             {
                 case "page_size":

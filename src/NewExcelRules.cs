@@ -17,7 +17,7 @@ namespace EffTest {
   // The marker/target object for one task: a worksheet PLUS its workbook.
   // Every `n_*` operation lives here.
   // ------------------------------------------------------------------------
-  class NX {
+  class NewExcelRules {
     /// <summary>
     /// Every range, page-setup and conditional-format lookup goes through ws; wb is only consulted
     /// by Book for the window-level gridline setting.
@@ -28,7 +28,7 @@ namespace EffTest {
     /// <summary>
     /// b may be null; Book then falls back to the worksheet's Parent.
     /// </summary>
-    public NX(object b, object s) { wb = b; ws = s; }
+    public NewExcelRules(object b, object s) { wb = b; ws = s; }
 
     /// <summary>
     /// Resolves an address such as "B2:D4" or "C:C" to a Range on this worksheet; every per-cell

@@ -6,7 +6,7 @@
  * removes lines. Text ranges are found by searching canonical paragraph text and then correcting
  * the position against the live document. Character checks go through Prop, which tries the object
  * model first, then single characters, then the range's WordprocessingML, and passes any other
- * property name to WordX.
+ * property name to WordExtraRules.
  */
 using System;
 using System.Collections.Generic;
@@ -18,7 +18,7 @@ namespace EffTest
     /// Its only state is the document, the exercise and the lazily built paragraph cache, so one
     /// instance can run several rules against the same open document.
     /// </summary>
-    internal class NWX
+    internal class NewWordRules
     {
         /// <summary>
         /// The host document; every Com call and every new Range is built from it, so all rule
@@ -27,7 +27,7 @@ namespace EffTest
         private object doc;
         /// <summary>
         /// Supplies the expected paragraph texts that Para matches against, and is passed on to
-        /// WordX and WordChecker.
+        /// WordExtraRules and WordChecker.
         /// </summary>
         private Exercise ex;
         /// <summary>
@@ -40,7 +40,7 @@ namespace EffTest
         /// <summary>
         /// Nothing is read from the document here; the paragraph cache is filled on first use.
         /// </summary>
-        public NWX(object d, Exercise e) { doc = d; ex = e; }
+        public NewWordRules(object d, Exercise e) { doc = d; ex = e; }
 
         // colour kind accepted by the task : white or one of the standard
         // Word highlight colours. The black-background accessibility colour
@@ -340,8 +340,8 @@ namespace EffTest
         // every text run has to show the effect
         private bool XmlAll(object rng, Func<string, bool> test)
         {
-            // NWXml.TextRunProps turns the XML into one property string per text run.
-            List<string> runs = NWXml.TextRunProps(RangeXml(rng));
+            // WordXml.TextRunProps turns the XML into one property string per text run.
+            List<string> runs = WordXml.TextRunProps(RangeXml(rng));
             // No runs means no evidence, so the check fails rather than passing with nothing
             // tested.
             if (runs.Count == 0) return false;
@@ -356,7 +356,7 @@ namespace EffTest
             note = "";
             bool ok;
             // Property names are matched case-insensitively; a null name becomes empty and goes on
-            // to WordX.
+            // to WordExtraRules.
             switch ((prop ?? "").ToLowerInvariant())
             {
                 case "hidden":
@@ -379,7 +379,7 @@ namespace EffTest
                     ok = FontNumber(rng, "UnderlineColor", bgr => ColorNamed(bgr, cn));
                     // When the font reading does not show the colour, the run XML is tried, and
                     // every run must carry that colour.
-                    if (!ok) ok = XmlAll(rng, r => NWXml.RunUnderlineColor(r, cn));
+                    if (!ok) ok = XmlAll(rng, r => WordXml.RunUnderlineColor(r, cn));
                     break;
                 case "color":
                 {
@@ -400,37 +400,37 @@ namespace EffTest
                         try { ok = ColorNamed(Com.I(Com.Get(Com.Get(rng, "Shading"), "BackgroundPatternColor")), cn3); }
                         catch { }
                     }
-                    if (!ok) ok = XmlAll(rng, r => NWXml.RunHasShading(r, cn3));
+                    if (!ok) ok = XmlAll(rng, r => WordXml.RunHasShading(r, cn3));
                     break;
                 case "textborder":
                     // a border drawn right round the run (eg red); the run's
                     // XML is the proof of it
                     string bc = value == null || value is bool ? "" : Convert.ToString(value);
                     // bc is empty when the value was absent or a bool, and it is passed unchanged
-                    // to NWXml.RunHasTextBorder for every run.
-                    ok = XmlAll(rng, r => NWXml.RunHasTextBorder(r, bc));
+                    // to WordXml.RunHasTextBorder for every run.
+                    ok = XmlAll(rng, r => WordXml.RunHasTextBorder(r, bc));
                     break;
                 case "glow":
                     // glow, reflection and fittext are proven only by the XML; no object-model
                     // reading is tried.
-                    ok = XmlAll(rng, r => NWXml.RunHasGlow(r));
+                    ok = XmlAll(rng, r => WordXml.RunHasGlow(r));
                     break;
                 case "reflection":
-                    ok = XmlAll(rng, r => NWXml.RunHasReflection(r));
+                    ok = XmlAll(rng, r => WordXml.RunHasReflection(r));
                     break;
                 case "fittext":
-                    ok = XmlAll(rng, r => NWXml.RunHasFitText(r));
+                    ok = XmlAll(rng, r => WordXml.RunHasFitText(r));
                     break;
                 case "txoutline":
                     // an outline drawn round the run's letters (red, say); the
                     // run's XML outline is the proof accepted
                     string oc = value == null || value is bool ? "" : Convert.ToString(value);
-                    ok = XmlAll(rng, r => NWXml.RunHasTextOutline(r, oc));
+                    ok = XmlAll(rng, r => WordXml.RunHasTextOutline(r, oc));
                     break;
                 default:
-                    // Unknown names go to WordX.Fx, which fills note itself; the return skips the
+                    // Unknown names go to WordExtraRules.Fx, which fills note itself; the return skips the
                     // generic note below.
-                    return new WordX(doc, ex).Fx(rng, prop, value, out note);
+                    return new WordExtraRules(doc, ex).Fx(rng, prop, value, out note);
             }
             // The generic note uses the property name as the rule spelled it.
             if (!ok) note = prop + " is not set correctly";
@@ -829,8 +829,8 @@ namespace EffTest
                 // paragraph start (clamped at 0) to 2 after it, and then the whole document
                 // content, so a cap recorded anywhere in that XML is accepted.
                 object prev = Com.Call(doc, "Range", Math.Max(0, cs - 6), cs + 2);
-                if (NWXml.HasDropCap(RangeXml(prev), lines)) return true;
-                if (NWXml.HasDropCap(RangeXml(Com.Get(doc, "Content")), lines)) return true;
+                if (WordXml.HasDropCap(RangeXml(prev), lines)) return true;
+                if (WordXml.HasDropCap(RangeXml(Com.Get(doc, "Content")), lines)) return true;
             }
             catch { }
             // When every try fails, including read errors swallowed above, the answer is false.
@@ -1139,7 +1139,7 @@ namespace EffTest
                 {
                     // the page border's shadow in the document XML is the
                     // accepted evidence otherwise
-                    try { ok = NWXml.PageBorderShadow(RangeXml(Com.Get(doc, "Content"))); }
+                    try { ok = WordXml.PageBorderShadow(RangeXml(Com.Get(doc, "Content"))); }
                     catch { }
                 }
                 if (!ok) { note = "the page border is not a Shadow border"; return false; }
@@ -1160,7 +1160,7 @@ namespace EffTest
                 }
                 if (!ok)
                 {
-                    try { ok = NWXml.PageBorder3D(RangeXml(Com.Get(doc, "Content"))); }
+                    try { ok = WordXml.PageBorder3D(RangeXml(Com.Get(doc, "Content"))); }
                     catch { }
                 }
                 if (!ok) { note = "the page border is not a 3-D border"; return false; }

@@ -9,14 +9,14 @@ namespace EffTest
     internal enum WdField { DATE = 31, TIME = 32, PAGE = 33 }
 
     // ---------------- Word checks -----------------------------------------
-    internal class WordX
+    internal class WordExtraRules
     {
         object doc;
         Exercise ex;
         List<object> body;       // real body paragraphs (table cell text has greater offsets)
         List<string> texts;      // canonical text of each body paragraph
 
-        public WordX(object d, Exercise e) { doc = d; ex = e; }
+        public WordExtraRules(object d, Exercise e) { doc = d; ex = e; }
 
         // --- paragraph lookup ---
         void Load()

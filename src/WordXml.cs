@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 
 namespace EffTest {
-public static class NWXml {
+public static class WordXml {
   /// <summary>
   /// Requiring whitespace or '&gt;' right after the tag name keeps &lt;w:rPr&gt; and
   /// &lt;w:rFonts&gt; from being taken as run starts, and the lazy body stops at the first
@@ -124,7 +124,7 @@ public static class NWXml {
       var sv = System.Text.RegularExpressions.Regex.Match(blk.Value, @"<w14:schemeClr\b[^>]*w14:val=""([A-Za-z0-9]+)""");
       if (sv.Success) got = SchemeToBgr(sv.Groups[1].Value);
     }
-    return got >= 0 && NWX.ColorNamed(got, color);
+    return got >= 0 && NewWordRules.ColorNamed(got, color);
   }
 
   // <w:shd w:val="..." w:fill="RRGGBB" [w:color="..."]/> inside <w:rPr> — run
@@ -136,7 +136,7 @@ public static class NWXml {
     string fill = Attr(m.Value, "fill");
     int got = HexToBgr(fill);
     if (got < 0) return false;     // w:fill="auto" or absent = no colored shading
-    return string.IsNullOrEmpty(color) || color == "any" || NWX.ColorNamed(got, color);
+    return string.IsNullOrEmpty(color) || color == "any" || NewWordRules.ColorNamed(got, color);
   }
 
   // <w:u w:val="..." w:color="RRGGBB"/> inside <w:rPr> — underline
@@ -151,7 +151,7 @@ public static class NWXml {
     int got = HexToBgr(Attr(um.Value, "color"));
     // Unlike the other predicates, an empty colour is passed straight to the name comparison
     // instead of being accepted as any.
-    return got >= 0 && NWX.ColorNamed(got, color);
+    return got >= 0 && NewWordRules.ColorNamed(got, color);
   }
 
   // <w:framePr w:dropCap="dropped|margin" [w:lines="N"]/> in a paragraph — any
