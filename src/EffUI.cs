@@ -40,7 +40,7 @@ public static class WordSetup {
                 break;
             }
             case "para_border": {
-                foreach (int n in XU.Ints(op.ContainsKey("paras") ? op["paras"] : null, 1)) {
+                foreach (int n in CheckHelpers.Ints(op.ContainsKey("paras") ? op["paras"] : null, 1)) {
                     dynamic para = Com.Call(Com.Get(doc, "Paragraphs"), "Item", n);
                     dynamic borders = Com.Get(para, "Borders");
                     int[] sides = { -1, -2, -3, -4 };   /* top, left, bottom, right */
@@ -53,10 +53,10 @@ public static class WordSetup {
                 break;
             }
             case "para_shading": {
-                foreach (int n in XU.Ints(op.ContainsKey("paras") ? op["paras"] : null, 1)) {
+                foreach (int n in CheckHelpers.Ints(op.ContainsKey("paras") ? op["paras"] : null, 1)) {
                     dynamic para = Com.Call(Com.Get(doc, "Paragraphs"), "Item", n);
                     dynamic sh = Com.Get(para, "Shading");
-                    Com.Set(sh, "BackgroundPatternColor", ColorX.Bgr(J.S(op, "color", "yellow")));
+                    Com.Set(sh, "BackgroundPatternColor", ColorNames.Bgr(J.S(op, "color", "yellow")));
                 }
                 break;
             }
@@ -137,8 +137,8 @@ public static class ExcelSetup {
     static void One(dynamic ws, Dictionary<string, object> op) {
         switch (J.S(op, "op", "")) {
             case "fill":
-                foreach (string cell in XU.Cells(J.S(op, "cells", "A1")))
-                    Com.Set(Com.Get(Com.Call(ws, "Range", cell), "Interior"), "Color", ColorX.Bgr(J.S(op, "color", "yellow")));
+                foreach (string cell in CheckHelpers.Cells(J.S(op, "cells", "A1")))
+                    Com.Set(Com.Get(Com.Call(ws, "Range", cell), "Interior"), "Color", ColorNames.Bgr(J.S(op, "color", "yellow")));
                 break;
             case "header": {
                 dynamic ps = Com.Get(ws, "PageSetup");

@@ -33,7 +33,7 @@ internal class ExcelExtraRules {
     public bool Font(Dictionary<string, object> c, out string note) {
         note = "";
         string prop = J.S(c, "prop", "bold").ToLowerInvariant();
-        foreach (string cell in XU.Cells(J.S(c, "cells", "A1"))) {
+        foreach (string cell in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
             dynamic f = Com.Get(Cell(cell), "Font");
             bool ok;
             switch (prop) {
@@ -49,9 +49,9 @@ internal class ExcelExtraRules {
                     else ok = (u != -4142 && u != int.MinValue);
                     break;
                 }
-                case "size": ok = XU.Num(Com.Get(f, "Size"), J.N(c, "value", 11), 0.06); break;
+                case "size": ok = CheckHelpers.Num(Com.Get(f, "Size"), J.N(c, "value", 11), 0.06); break;
                 case "name": ok = string.Equals(Convert.ToString(Com.Get(f, "Name")), J.S(c, "value", ""), StringComparison.OrdinalIgnoreCase); break;
-                case "color": ok = ColorX.Is(Com.I(Com.Get(f, "Color")), J.S(c, "value", "red")); break;
+                case "color": ok = ColorNames.Is(Com.I(Com.Get(f, "Color")), J.S(c, "value", "red")); break;
                 default: throw new Exception("unknown font property " + prop);
             }
             if (!ok) { note = cell + ": " + prop + " is not set correctly"; return false; }
@@ -68,7 +68,7 @@ internal class ExcelExtraRules {
     public bool Fill(Dictionary<string, object> c, out string note) {
         note = "";
         string want = J.S(c, "color", "any").ToLowerInvariant();
-        foreach (string cell in XU.Cells(J.S(c, "cells", "A1"))) {
+        foreach (string cell in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
             dynamic it = Com.Get(Cell(cell), "Interior");
             int pattern = Com.I(Com.Get(it, "ColorIndex"));
             int col = Com.I(Com.Get(it, "Color"));
@@ -78,7 +78,7 @@ internal class ExcelExtraRules {
                 continue;
             }
             if (pattern == -4142) { note = cell + ": no fill colour"; return false; }
-            if (!ColorX.Is(col, want)) { note = cell + ": wrong fill colour"; return false; }
+            if (!ColorNames.Is(col, want)) { note = cell + ": wrong fill colour"; return false; }
         }
         return true;
     }
@@ -87,7 +87,7 @@ internal class ExcelExtraRules {
         note = "";
         Dictionary<string, object> sides = J.D(c.ContainsKey("sides") ? c["sides"] : null);
         if (sides == null) { note = "no sides given"; return false; }
-        foreach (string cell in XU.Cells(J.S(c, "cells", "A1"))) {
+        foreach (string cell in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
             dynamic borders = Com.Get(Cell(cell), "Borders");
             foreach (KeyValuePair<string, object> p in sides) {
                 int xl = p.Key == "left" ? 7 : p.Key == "top" ? 8 : p.Key == "bottom" ? 9 : 10;
@@ -109,8 +109,8 @@ internal class ExcelExtraRules {
     public bool Orient(Dictionary<string, object> c, out string note) {
         note = "";
         double deg = J.N(c, "degrees", 45);
-        foreach (string cell in XU.Cells(J.S(c, "cells", "A1"))) {
-            if (!XU.Num(Com.Get(Cell(cell), "Orientation"), deg, 0.5)) { note = cell + ": text orientation is not " + deg + " degrees"; return false; }
+        foreach (string cell in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
+            if (!CheckHelpers.Num(Com.Get(Cell(cell), "Orientation"), deg, 0.5)) { note = cell + ": text orientation is not " + deg + " degrees"; return false; }
         }
         return true;
     }
@@ -120,7 +120,7 @@ internal class ExcelExtraRules {
         dynamic ps = Com.Get(ws, "PageSetup");
         if (J.Has(c, "zoom")) {
             dynamic z = Com.Get(ps, "Zoom");
-            if (z is bool || !XU.Num(z, J.N(c, "zoom", 100), 0.5)) { note = "page scaling is not correct"; return false; }
+            if (z is bool || !CheckHelpers.Num(z, J.N(c, "zoom", 100), 0.5)) { note = "page scaling is not correct"; return false; }
         }
         if (J.Has(c, "orientation")) {
             int want = J.S(c, "orientation", "portrait") == "landscape" ? 2 : 1;
@@ -133,7 +133,7 @@ internal class ExcelExtraRules {
                             : p.Key == "top" ? "TopMargin" : p.Key == "bottom" ? "BottomMargin"
                             : p.Key == "left" ? "LeftMargin" : "RightMargin";
                 double inches = Convert.ToDouble(p.Value, CultureInfo.InvariantCulture);
-                if (!XU.Num(Com.Get(ps, prop), inches * 72.0, 1)) { note = p.Key + " margin is not correct"; return false; }
+                if (!CheckHelpers.Num(Com.Get(ps, prop), inches * 72.0, 1)) { note = p.Key + " margin is not correct"; return false; }
             }
         }
         return true;
@@ -158,7 +158,7 @@ internal class ExcelExtraRules {
     public bool Decimals(Dictionary<string, object> c, out string note) {
         note = "";
         int want = (int)J.N(c, "decimals", 2);
-        foreach (string cell in XU.Cells(J.S(c, "cells", "A1"))) {
+        foreach (string cell in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
             string fmt = Convert.ToString(Com.Get(Cell(cell), "NumberFormat")) ?? "";
             string pos = fmt.Split(';')[0];
             Match m = Regex.Match(pos, @"\.([0#]+)");

@@ -60,7 +60,7 @@ namespace EffTest {
       // check; otherwise each cell is inspected on its own.
       string a = J.S(c, "cells", "A1");
       if (J.B(c, "whole", false)) return new List<string> { a };
-      return XU.Cells(a);
+      return CheckHelpers.Cells(a);
     }
 
     // ------------- range addresses used by the layout checks ---------------
@@ -229,7 +229,7 @@ namespace EffTest {
           ok = Chk.Tri(Com.Get(f, "Bold"), false) == false && Chk.Tri(Com.Get(f, "Italic"), false) == false;
         } else if (prop == "size") {
           // Font size passes within 0.06 of the target, which defaults to 11.
-          ok = XU.Num(Com.Get(f, "Size"), J.N(c, "value", 11), 0.06);
+          ok = CheckHelpers.Num(Com.Get(f, "Size"), J.N(c, "value", 11), 0.06);
         } else if (prop == "name") {
           ok = string.Equals(Convert.ToString(Com.Get(f, "Name")), J.S(c, "value", ""), StringComparison.OrdinalIgnoreCase);
         } else if (prop == "color") {
@@ -384,7 +384,7 @@ namespace EffTest {
       }
       // In the default "each" mode every cell of the range must carry every listed side, so inner
       // borders count.
-      foreach (string a in XU.Cells(cells)) {
+      foreach (string a in CheckHelpers.Cells(cells)) {
         object r = R(a);
         foreach (KeyValuePair<string, object> kv in sides)
           if (!EdgeOk(r, kv.Key, Convert.ToString(kv.Value), color)) { note = a + ": " + kv.Key + " border is not correct"; return false; }
@@ -404,7 +404,7 @@ namespace EffTest {
         // In "each" mode a multi-cell range gets every side on each cell; otherwise the side is
         // set on the range, which for a block draws only its outer edge.
         if (mode == "each" && J.S(c, "cells", "A1").Contains(":")) {
-          foreach (string a in XU.Cells(J.S(c, "cells", "A1")))
+          foreach (string a in CheckHelpers.Cells(J.S(c, "cells", "A1")))
             SetEdge(Com.Call(Com.Get(R(a), "Borders"), "Item", EdgeCode(kv.Key)), want, color);
         } else {
           // bs is read before the loop and reused for every side in the range branch.
@@ -509,7 +509,7 @@ namespace EffTest {
       // An "unmerged" rule checks only that every listed cell reads exactly false for MergeCells;
       // "areas" is then ignored.
       if (J.Has(c, "unmerged")) {
-        foreach (string a in XU.Cells(J.S(c, "unmerged", "A1"))) {
+        foreach (string a in CheckHelpers.Cells(J.S(c, "unmerged", "A1"))) {
           bool? m = Chk.Tri(Com.Get(R(a), "MergeCells"), false);
           if (m != false) { note = a + ": cells are still merged"; return false; }
         }
@@ -555,7 +555,7 @@ namespace EffTest {
       string kind = J.S(c, "kind", "number");
       // dec is -1 when the rule gives no "dec", and that value reaches XFmt.Ok for every cell.
       int dec = J.Has(c, "dec") ? (int)J.N(c, "dec", 2) : -1;
-      foreach (string a in XU.Cells(J.S(c, "cells", "A1"))) {
+      foreach (string a in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
         string f = Convert.ToString(Com.Get(R(a), "NumberFormat")) ?? "";
         // kind, dec, symbol and custom are passed as they stand; every cell must pass, and the
         // note shows the format actually found.
@@ -582,7 +582,7 @@ namespace EffTest {
       // Spaces are removed from both sides, so "Heading 1" and "Heading1" compare equal, and case
       // is ignored.
       string want = J.S(c, "name", "").Replace(" ", "");
-      foreach (string a in XU.Cells(J.S(c, "cells", "A1"))) {
+      foreach (string a in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
         object st = Com.Get(R(a), "Style");
         string name = (Convert.ToString(Com.Get(st, "Name")) ?? "").Replace(" ", "");
         // A failing NameLocal read is swallowed and leaves ln empty, so only the Name comparison
@@ -622,9 +622,9 @@ namespace EffTest {
         if (kind == "colwidth") {
           // Column width passes within 0.7 of the target, which defaults to 8.43; row height below
           // passes within 0.8 of 15.
-          if (!XU.Num(Com.Get(r, "ColumnWidth"), J.N(c, "value", 8.43), 0.7)) { note = a + ": column width is not correct"; return false; }
+          if (!CheckHelpers.Num(Com.Get(r, "ColumnWidth"), J.N(c, "value", 8.43), 0.7)) { note = a + ": column width is not correct"; return false; }
         } else if (kind == "rowheight") {
-          if (!XU.Num(Com.Get(r, "RowHeight"), J.N(c, "value", 15), 0.8)) { note = a + ": row height is not correct"; return false; }
+          if (!CheckHelpers.Num(Com.Get(r, "RowHeight"), J.N(c, "value", 15), 0.8)) { note = a + ": row height is not correct"; return false; }
         } else {
           // Kinds other than the two size kinds fall into the hidden test, with only "hidden"
           // expecting true.
@@ -708,7 +708,7 @@ namespace EffTest {
         object z = Com.Get(p, "Zoom");
         // A bool Zoom is treated as fit-to-pages mode, so a zoom rule fails when fit-to-pages is
         // in force.
-        if (z is bool || !XU.Num(z, J.N(c, "zoom", 100), 0.5)) { note = "page scaling is not correct"; return false; }
+        if (z is bool || !CheckHelpers.Num(z, J.N(c, "zoom", 100), 0.5)) { note = "page scaling is not correct"; return false; }
       }
       if (J.Has(c, "fit")) {
         var f = J.D(c["fit"]);
@@ -735,7 +735,7 @@ namespace EffTest {
           // Rule margins are multiplied by 72 to give points, the unit PageSetup margins use, and
           // pass within one point; e.g. 0.75 expects 54.
           double want = Convert.ToDouble(kv.Value, CultureInfo.InvariantCulture) * 72.0;
-          if (!XU.Num(Com.Get(p, MarginProp(kv.Key)), want, 1.0)) { note = kv.Key + " margin is not correct"; return false; }
+          if (!CheckHelpers.Num(Com.Get(p, MarginProp(kv.Key)), want, 1.0)) { note = kv.Key + " margin is not correct"; return false; }
         }
       return true;
     }
@@ -897,7 +897,7 @@ namespace EffTest {
       var need1 = Strs(c, "funcs");
       var needAny = Strs(c, "funcs_any");
       string expr = J.S(c, "expr", "");
-      foreach (string a in XU.Cells(J.S(c, "cells", "A1"))) {
+      foreach (string a in CheckHelpers.Cells(J.S(c, "cells", "A1"))) {
         object r = R(a);
         bool has = Convert.ToBoolean(Com.Get(r, "HasFormula"));
         if (need && !has) { note = a + ": formula not used"; return false; }
@@ -937,7 +937,7 @@ namespace EffTest {
       // "formula" wins over "answer"; each cell gets the template with "{r}" set to its own row,
       // so "=B{r}*C{r}" in D3 becomes "=B3*C3".
       string f = J.S(c, "formula", J.S(c, "answer", ""));
-      foreach (string a in XU.Cells(J.S(c, "cells", "A1")))
+      foreach (string a in CheckHelpers.Cells(J.S(c, "cells", "A1")))
         Com.Set(R(a), "Formula", f.Replace("{r}", RowOf(a).ToString()));
       if (J.Has(c, "numfmt")) {
         var m = J.D(c["numfmt"]);

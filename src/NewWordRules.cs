@@ -55,14 +55,14 @@ namespace EffTest
             string n = (name ?? "").ToLowerInvariant();
             // White allows slight off-whites: every channel must be 240 or more.
             if (n == "white") return r >= 240 && g >= 240 && b >= 240;
-            if (n == "darkgreen") return ColorX.Is(bgr, "green");
+            if (n == "darkgreen") return ColorNames.Is(bgr, "green");
             // Dark yellow is judged by shape rather than by one exact value: red and green both at
             // least 120 and within 40 of each other, and blue at most 60. The 0x008080 example
             // passes with r=g=128 and b=0.
             if (n == "darkyellow")
                 return r >= 120 && g >= 120 && b <= 60 && Math.Abs(r - g) < 40;
-            // Every other name, including an empty one, is left to ColorX.Is.
-            return ColorX.Is(bgr, n);
+            // Every other name, including an empty one, is left to ColorNames.Is.
+            return ColorNames.Is(bgr, n);
         }
 
         // the document's own paragraphs, in order, up to the first table
@@ -92,9 +92,9 @@ namespace EffTest
                 // table ends the scan. Table cells and anything after the first table are never
                 // cached.
                 if (Com.I(Com.Get(r, "Start")) >= limit) break;
-                // Texts are stored after Chk.Norm and XU.Canon, the same treatment Para gives the
+                // Texts are stored after Chk.Norm and CheckHelpers.Canon, the same treatment Para gives the
                 // exercise text, so plain equality can match them.
-                string t = XU.Canon(Chk.Norm(Convert.ToString(Com.Get(r, "Text"))));
+                string t = CheckHelpers.Canon(Chk.Norm(Convert.ToString(Com.Get(r, "Text"))));
                 if (t.Length <= 3) continue;  // section marks and empty paragraphs
                 body.Add(p); texts.Add(t);
             }
@@ -113,7 +113,7 @@ namespace EffTest
             // Matching is by canonical text first, and the first cached paragraph with identical
             // text wins wherever it now sits. If exercise paragraph 3 is found at body index 5
             // because the learner inserted two lines, body[5] is returned.
-            string t = XU.Canon(Chk.Norm(ex.Paragraphs[n - 1]));
+            string t = CheckHelpers.Canon(Chk.Norm(ex.Paragraphs[n - 1]));
             for (int i = 0; i < body.Count; i++)
                 if (texts[i] == t) return body[i];
             // When the text no longer matches, the paragraph at the same position is used,
@@ -155,7 +155,7 @@ namespace EffTest
             // The search runs on canonical paragraph text, and the match offset is taken as the
             // offset from the paragraph start in the document; LocateText corrects the cases where
             // the two differ.
-            string all = XU.Canon(Convert.ToString(Com.Get(r, "Text")));
+            string all = CheckHelpers.Canon(Convert.ToString(Com.Get(r, "Text")));
             // The search is ordinal, so case must match exactly, and only the first occurrence is
             // used.
             int at = all.IndexOf(text, StringComparison.Ordinal);
@@ -174,7 +174,7 @@ namespace EffTest
         {
             // The first guess is the paragraph start plus the offset found in the canonical text.
             object r = Com.Call(doc, "Range", s + at, s + at + word.Length);
-            string text = XU.Canon(Convert.ToString(Com.Get(r, "Text")));
+            string text = CheckHelpers.Canon(Convert.ToString(Com.Get(r, "Text")));
             // The comparison is on canonical text, the same form the offset came from.
             if (text == word) return r;
             // Candidates are tried nearest first and alternate sides, -1, +1, -2, +2 and so on up
@@ -187,7 +187,7 @@ namespace EffTest
                     // Positions before the document start are skipped rather than passed to Range.
                     if (p < 0) continue;
                     object r2 = Com.Call(doc, "Range", p, p + word.Length);
-                    if (XU.Canon(Convert.ToString(Com.Get(r2, "Text"))) == word) return r2;
+                    if (CheckHelpers.Canon(Convert.ToString(Com.Get(r2, "Text"))) == word) return r2;
                 }
             return r;  // best effort : the recorded position
         }
@@ -197,7 +197,7 @@ namespace EffTest
         {
             var list = new List<object>();
             object r = Com.Get(para, "Range");
-            string all = XU.Canon(Convert.ToString(Com.Get(r, "Text")));
+            string all = CheckHelpers.Canon(Convert.ToString(Com.Get(r, "Text")));
             int s = Com.I(Com.Get(r, "Start"));
             int from = 0;
             // The length test keeps an empty word from matching at the same spot forever; with an
@@ -232,7 +232,7 @@ namespace EffTest
                 for (int c = 1; c <= cols; c++)
                 {
                     object cr = Com.Get(Com.Call(t, "Cell", r, c), "Range");
-                    string text = XU.Canon(Convert.ToString(Com.Get(cr, "Text")));
+                    string text = CheckHelpers.Canon(Convert.ToString(Com.Get(cr, "Text")));
                     // Offsets are measured from each cell's own start, so LocateText corrects each
                     // cell on its own.
                     int s = Com.I(Com.Get(cr, "Start"));
@@ -504,7 +504,7 @@ namespace EffTest
                 // paras, when present, lists the paragraph numbers, otherwise para (default 1) is
                 // used. Each number goes through Para, which throws for numbers outside the
                 // exercise.
-                foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null,
+                foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null,
                             (int)J.N(c, "para", 1)))
                     ranges.AddRange(AllSpans(Para(n), word));
             }
@@ -523,7 +523,7 @@ namespace EffTest
             {
                 // With neither a word nor a text, the whole content of each paragraph, minus its
                 // mark, is tested.
-                foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null,
+                foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null,
                             (int)J.N(c, "para", 1)))
                     ranges.Add(TextRange(Para(n)));
                 need = 1;
@@ -573,11 +573,11 @@ namespace EffTest
             var props = J.L(c.ContainsKey("props") ? c["props"] : null);
             int found = 0;
             // When paras is not given, only paragraph 1 is checked.
-            foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
+            foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
             {
                 object P = Para(n);
                 object r = Com.Get(P, "Range");
-                string all = XU.Canon(Convert.ToString(Com.Get(r, "Text")));
+                string all = CheckHelpers.Canon(Convert.ToString(Com.Get(r, "Text")));
                 // Any remaining old word, matched ordinally and case-sensitively, fails the
                 // paragraph at once; an empty old word skips this test.
                 if (oldW.Length > 0 && all.IndexOf(oldW, StringComparison.Ordinal) >= 0)
@@ -637,7 +637,7 @@ namespace EffTest
                 var it = J.D(o);
                 // Each item names its own paragraphs, with para defaulting to 1. The first failure
                 // stops the whole rule, and its note is prefixed with the paragraph number.
-                foreach (int n in XU.Ints(it.ContainsKey("paras") ? it["paras"] : null,
+                foreach (int n in CheckHelpers.Ints(it.ContainsKey("paras") ? it["paras"] : null,
                             (int)J.N(it, "para", 1)))
                 {
                     string why;
@@ -661,36 +661,36 @@ namespace EffTest
             switch (prop)
             {
                 case "spaceafter":
-                    // Spacing is compared through XU.Num with a tolerance of .6; the indents below
+                    // Spacing is compared through CheckHelpers.Num with a tolerance of .6; the indents below
                     // use 1.5.
-                    ok = XU.Num(Com.Get(pf, "SpaceAfter"), v, .6); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "SpaceAfter"), v, .6); break;
                 case "spacebefore":
-                    ok = XU.Num(Com.Get(pf, "SpaceBefore"), v, .6); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "SpaceBefore"), v, .6); break;
                 case "spacebeforeauto":
                     // the "before spacing automatic" box must be ticked; it is
                     // not the same as a before spacing of 0 pt
                     ok = Com.I(Com.Get(pf, "SpaceBeforeAuto")) != 0; break;
                 case "leftindent":
-                    ok = XU.Num(Com.Get(pf, "LeftIndent"), v, 1.5); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "LeftIndent"), v, 1.5); break;
                 case "rightindent":
-                    ok = XU.Num(Com.Get(pf, "RightIndent"), v, 1.5); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "RightIndent"), v, 1.5); break;
                 case "firstline":
-                    ok = XU.Num(Com.Get(pf, "FirstLineIndent"), v, 1.5); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "FirstLineIndent"), v, 1.5); break;
                 case "hanging":
                     // a hanging indent = first line pulled back to the margin
                     // and the rest of the paragraph indented by the same amount.
                     // ok = indent left v points AND first line indent -v
-                    ok = XU.Num(Com.Get(pf, "FirstLineIndent"), -v, 1.5) &&
-                         XU.Num(Com.Get(pf, "LeftIndent"), v, 1.5); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "FirstLineIndent"), -v, 1.5) &&
+                         CheckHelpers.Num(Com.Get(pf, "LeftIndent"), v, 1.5); break;
                 case "hangingonly":
                     // the FORMAT is a hanging indent (first line moved back),
                     // whatever the body paragraph's left indentation is
-                    ok = XU.Num(Com.Get(pf, "FirstLineIndent"), -v, 1.5); break;
+                    ok = CheckHelpers.Num(Com.Get(pf, "FirstLineIndent"), -v, 1.5); break;
                 case "align":
                     // The alignment name comes from the item's text entry, default left, and is
-                    // turned into a code by XU.AlignCode.
+                    // turned into a code by CheckHelpers.AlignCode.
                     ok = Com.I(Com.Get(pf, "Alignment")) ==
-                         XU.AlignCode(J.S(it, "text", "left")); break;
+                         CheckHelpers.AlignCode(J.S(it, "text", "left")); break;
                 case "linemult":
                 {
                     // "1.5/2/3 lines" and "multiple" are the same Word
@@ -712,7 +712,7 @@ namespace EffTest
                 case "lineexact":
                     // Exact spacing needs rule 4 and a LineSpacing within .4 of v.
                     ok = Com.I(Com.Get(pf, "LineSpacingRule")) == 4 &&   // exactly
-                         XU.Num(Com.Get(pf, "LineSpacing"), v, .4); break;
+                         CheckHelpers.Num(Com.Get(pf, "LineSpacing"), v, .4); break;
                 case "outline":
                     // outline level : 1..9 for heading levels, 10 = body text
                     ok = Com.I(Com.Get(pf, "OutlineLevel")) == (int)v; break;
@@ -845,7 +845,7 @@ namespace EffTest
             foreach (int side in new[] { -1, -2, -3, -4 })
             {
                 object b = Com.Call(borders, "Item", side);
-                if (!XU.HasLine(Com.Get(b, "LineStyle"))) return false;
+                if (!CheckHelpers.HasLine(Com.Get(b, "LineStyle"))) return false;
                 // The colour is checked on each side unless it is any.
                 if (color != "any" && !ColorNamed(Com.I(Com.Get(b, "Color")), color))
                     return false;
@@ -870,7 +870,7 @@ namespace EffTest
             }
             string contains = J.S(c, "contains", "");
             // contains must appear verbatim, by ordinal match, in the canonical text.
-            if (contains.Length > 0 && XU.Canon(txt).IndexOf(contains, StringComparison.Ordinal) < 0)
+            if (contains.Length > 0 && CheckHelpers.Canon(txt).IndexOf(contains, StringComparison.Ordinal) < 0)
             {
                 note = "text does not match";
                 return false;
@@ -882,7 +882,7 @@ namespace EffTest
             // part is tested.
             if (contains.Length > 0)
             {
-                int at = XU.Canon(txt).IndexOf(contains, StringComparison.Ordinal);
+                int at = CheckHelpers.Canon(txt).IndexOf(contains, StringComparison.Ordinal);
                 try
                 {
                     object sub = Com.Get(r, "Duplicate");
@@ -904,7 +904,7 @@ namespace EffTest
                 // Alignment is read from the paragraph of the target, which is the narrowed range
                 // when contains was given.
                 int al = Com.I(Com.Get(Com.Get(target, "ParagraphFormat"), "Alignment"));
-                if (al != XU.AlignCode(J.S(c, "align", "left")))
+                if (al != CheckHelpers.AlignCode(J.S(c, "align", "left")))
                 {
                     note = "wrong alignment"; return false;
                 }
@@ -948,7 +948,7 @@ namespace EffTest
             if (J.Has(c, "align"))
             {
                 int al = Com.I(Com.Get(Com.Get(result, "ParagraphFormat"), "Alignment"));
-                if (al != XU.AlignCode(J.S(c, "align", "left")))
+                if (al != CheckHelpers.AlignCode(J.S(c, "align", "left")))
                 { note = "page number alignment is not correct"; return false; }
             }
             // The start number and number style come from the part's PageNumbers object.
@@ -1015,10 +1015,10 @@ namespace EffTest
                 else if (preset == "moderate") { t = b = 72; l = r = 54; }
                 else if (preset == "wide") { t = b = 72; l = r = 144; }
                 // All four margins must be within 1.5 points of the preset.
-                if (!(XU.Num(Com.Get(ps, "TopMargin"), t, 1.5) &&
-                      XU.Num(Com.Get(ps, "BottomMargin"), b, 1.5) &&
-                      XU.Num(Com.Get(ps, "LeftMargin"), l, 1.5) &&
-                      XU.Num(Com.Get(ps, "RightMargin"), r, 1.5)))
+                if (!(CheckHelpers.Num(Com.Get(ps, "TopMargin"), t, 1.5) &&
+                      CheckHelpers.Num(Com.Get(ps, "BottomMargin"), b, 1.5) &&
+                      CheckHelpers.Num(Com.Get(ps, "LeftMargin"), l, 1.5) &&
+                      CheckHelpers.Num(Com.Get(ps, "RightMargin"), r, 1.5)))
                 { note = "page margins are not correct"; return false; }
             }
             // Single margins are checked after the preset, so a rule can give both, and both must
@@ -1028,7 +1028,7 @@ namespace EffTest
                 if (!J.Has(c, side)) continue;
                 string w = side == "top" ? "TopMargin" : side == "bottom" ? "BottomMargin" :
                            side == "left" ? "LeftMargin" : "RightMargin";
-                if (!XU.Num(Com.Get(ps, w), J.N(c, side, 72), 1.5))
+                if (!CheckHelpers.Num(Com.Get(ps, w), J.N(c, side, 72), 1.5))
                 { note = side + " margin is not correct"; return false; }
             }
             if (J.Has(c, "gutter"))
@@ -1076,9 +1076,9 @@ namespace EffTest
             }
             // Header and footer distances use the same 1.5 point tolerance, with a default want of
             // 36.
-            if (J.Has(c, "headerdist") && !XU.Num(Com.Get(ps, "HeaderDistance"), J.N(c, "headerdist", 36), 1.5))
+            if (J.Has(c, "headerdist") && !CheckHelpers.Num(Com.Get(ps, "HeaderDistance"), J.N(c, "headerdist", 36), 1.5))
             { note = "header margin is not correct"; return false; }
-            if (J.Has(c, "footerdist") && !XU.Num(Com.Get(ps, "FooterDistance"), J.N(c, "footerdist", 36), 1.5))
+            if (J.Has(c, "footerdist") && !CheckHelpers.Num(Com.Get(ps, "FooterDistance"), J.N(c, "footerdist", 36), 1.5))
             { note = "footer margin is not correct"; return false; }
             if (J.Has(c, "mirror"))
             {
@@ -1114,7 +1114,7 @@ namespace EffTest
             foreach (int side in new[] { -1, -2, -3, -4 })
             {
                 object b = Com.Call(borders, "Item", side);
-                if (!XU.HasLine(Com.Get(b, "LineStyle")))
+                if (!CheckHelpers.HasLine(Com.Get(b, "LineStyle")))
                 { note = "page border is missing on a side"; return false; }
                 if (J.Has(c, "width"))
                 {
@@ -1193,7 +1193,7 @@ namespace EffTest
                 if (wantText.Length > 0)
                 {
                     // The text is canonicalised and trimmed, then compared ignoring case.
-                    string t = XU.Canon(Convert.ToString(Com.Get(txe, "Text")) ?? "").Trim();
+                    string t = CheckHelpers.Canon(Convert.ToString(Com.Get(txe, "Text")) ?? "").Trim();
                     if (!string.Equals(t, wantText, StringComparison.OrdinalIgnoreCase))
                     { fail = "watermark text is not correct"; continue; }
                 }
@@ -1290,8 +1290,8 @@ namespace EffTest
             int cols = Com.I(Com.Get(Com.Get(tbl, "Columns"), "Count"));
             // Row and column lists are used only when cells is absent; with neither, every cell of
             // the first table is in scope.
-            var rowSel = c.ContainsKey("rows") ? XU.Ints(c["rows"], 1) : null;
-            var colSel = c.ContainsKey("cols") ? XU.Ints(c["cols"], 1) : null;
+            var rowSel = c.ContainsKey("rows") ? CheckHelpers.Ints(c["rows"], 1) : null;
+            var colSel = c.ContainsKey("cols") ? CheckHelpers.Ints(c["cols"], 1) : null;
             var cells = new List<int[]>();
             if (c.ContainsKey("cells"))
                 foreach (object o in J.L(c["cells"]))
@@ -1329,7 +1329,7 @@ namespace EffTest
                     if (J.Has(c, "align"))
                     {
                         int al = Com.I(Com.Get(Com.Get(Com.Get(cell, "Range"), "ParagraphFormat"), "Alignment"));
-                        if (al != XU.AlignCode(J.S(c, "align", "left")))
+                        if (al != CheckHelpers.AlignCode(J.S(c, "align", "left")))
                         { note = where + "wrong alignment"; return false; }
                     }
                     if (J.Has(c, "valign"))
@@ -1366,7 +1366,7 @@ namespace EffTest
             // Six border indices are tested, the four used by BoxBorder and two more, and a line
             // on any one of them fails.
             foreach (int side in new[] { -1, -2, -3, -4, -5, -6 })
-                if (XU.HasLine(Com.Get(Com.Call(b, "Item", side), "LineStyle")))
+                if (CheckHelpers.HasLine(Com.Get(Com.Call(b, "Item", side), "LineStyle")))
                 { note = "the table still has borders"; return false; }
             return true;
         }
@@ -1430,7 +1430,7 @@ namespace EffTest
                 string h0 = CellText(tbl, 1, col);
                 // The header text is read from column col of row 1 and must equal the canonical
                 // form of the wanted header.
-                if (h0 != XU.Canon(J.S(c, "header", ""))) { note = "the header row must stay on top"; return false; }
+                if (h0 != CheckHelpers.Canon(J.S(c, "header", ""))) { note = "the header row must stay on top"; return false; }
             }
             return true;
         }
@@ -1438,9 +1438,9 @@ namespace EffTest
         private string CellText(object tbl, int r, int k)
         {
             object cell = Com.Call(tbl, "Cell", r, k);
-            // Cell text gets Chk.Norm and XU.Canon, then loses its end-of-cell marks and is
+            // Cell text gets Chk.Norm and CheckHelpers.Canon, then loses its end-of-cell marks and is
             // trimmed, the same form used for values, labels and the header.
-            return XU.Canon(Chk.Norm(Convert.ToString(Com.Get(Com.Get(cell, "Range"), "Text"))).Replace("\a", "").Trim());
+            return CheckHelpers.Canon(Chk.Norm(Convert.ToString(Com.Get(Com.Get(cell, "Range"), "Text"))).Replace("\a", "").Trim());
         }
     }
 }

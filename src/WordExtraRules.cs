@@ -40,7 +40,7 @@ namespace EffTest
                 object rg = Com.Get(p, "Range");
                 if (Com.I(Com.Get(rg, "Start")) >= tableEnd) break;
                 body.Add(p);
-                texts.Add(XU.Canon(Chk.Norm(Convert.ToString(Com.Get(rg, "Text")))));
+                texts.Add(CheckHelpers.Canon(Chk.Norm(Convert.ToString(Com.Get(rg, "Text")))));
             }
         }
 
@@ -48,7 +48,7 @@ namespace EffTest
         {
             Load();
             if (n < 1 || n > ex.Paragraphs.Count) throw new Exception("paragraph " + n + " is not in this exercise");
-            string want = XU.Canon(Chk.Norm(ex.Paragraphs[n - 1]));
+            string want = CheckHelpers.Canon(Chk.Norm(ex.Paragraphs[n - 1]));
             string head = want.Length > 40 ? want.Substring(0, 40) : want;
             for (int i = 0; i < body.Count; i++) if (texts[i] == want) return body[i];
             for (int i = 0; i < body.Count; i++)
@@ -92,9 +92,9 @@ namespace EffTest
             if (sides.Count == 0) sides = new List<object>(new object[] { "top", "bottom", "left", "right" });
             foreach (object sd in sides)
             {
-                object b = Com.Call(borders, "Item", XU.SideCode(Convert.ToString(sd)));
+                object b = Com.Call(borders, "Item", CheckHelpers.SideCode(Convert.ToString(sd)));
                 object ls = Com.Get(b, "LineStyle");
-                if (!XU.HasLine(ls)) { note = Convert.ToString(sd) + " border not found"; return false; }
+                if (!CheckHelpers.HasLine(ls)) { note = Convert.ToString(sd) + " border not found"; return false; }
                 if (J.Has(c, "style"))
                 {
                     int want = J.S(c, "style", "single") == "double" ? 7 : 1;
@@ -105,7 +105,7 @@ namespace EffTest
                     double e = J.N(c, "width", .5); int word = e <= .3 ? 2 : e <= .6 ? 4 : e <= .8 ? 6 : e <= 1.2 ? 8 : e <= 1.7 ? 12 : e <= 2.6 ? 18 : e <= 3.5 ? 24 : e <= 5 ? 36 : 48;
                     if (Com.I(Com.Get(b, "LineWidth")) != word) { note = "wrong border width"; return false; }
                 }
-                if (J.Has(c, "color") && !ColorX.Is(Com.I(Com.Get(b, "Color")), J.S(c, "color", "any")))
+                if (J.Has(c, "color") && !ColorNames.Is(Com.I(Com.Get(b, "Color")), J.S(c, "color", "any")))
                 { note = "wrong border colour"; return false; }
             }
             return true;
@@ -118,20 +118,20 @@ namespace EffTest
             if (sides.Count == 0)
             {
                 foreach (int w in new int[] { -1, -2, -3, -4 })
-                    if (XU.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
+                    if (CheckHelpers.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
                     { note = "page border is still there"; return false; }
                 return true;
             }
             List<int> removed = new List<int>();
             foreach (object sd in sides)
             {
-                int w = XU.SideCode(Convert.ToString(sd)); removed.Add(w);
-                if (XU.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
+                int w = CheckHelpers.SideCode(Convert.ToString(sd)); removed.Add(w);
+                if (CheckHelpers.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
                 { note = Convert.ToString(sd) + " border is still there"; return false; }
             }
             if (J.B(c, "keep", true))
                 foreach (int w in new int[] { -1, -2, -3, -4 })
-                    if (!removed.Contains(w) && !XU.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
+                    if (!removed.Contains(w) && !CheckHelpers.HasLine(Com.Get(Com.Call(borders, "Item", w), "LineStyle")))
                     { note = "only the asked border sides must be removed"; return false; }
             return true;
         }
@@ -201,7 +201,7 @@ namespace EffTest
             if (J.Has(c, "align"))
             {
                 int a = Com.I(Com.Get(Com.Get(res, "ParagraphFormat"), "Alignment"));
-                if (a != XU.AlignCode(J.S(c, "align", "left"))) { note = "page number alignment is not correct"; return false; }
+                if (a != CheckHelpers.AlignCode(J.S(c, "align", "left"))) { note = "page number alignment is not correct"; return false; }
             }
             if (J.Has(c, "start"))
             {
@@ -456,9 +456,9 @@ namespace EffTest
         // from the borders of its range's paragraph format
         bool SideHasLine(object para, int side)
         {
-            try { if (XU.HasLine(Com.Get(Com.Call(Com.Get(para, "Borders"), "Item", side), "LineStyle"))) return true; }
+            try { if (CheckHelpers.HasLine(Com.Get(Com.Call(Com.Get(para, "Borders"), "Item", side), "LineStyle"))) return true; }
             catch { }
-            try { if (XU.HasLine(Com.Get(Com.Call(Com.Get(Com.Get(Com.Get(para, "Range"), "ParagraphFormat"), "Borders"), "Item", side), "LineStyle"))) return true; }
+            try { if (CheckHelpers.HasLine(Com.Get(Com.Call(Com.Get(Com.Get(Com.Get(para, "Range"), "ParagraphFormat"), "Borders"), "Item", side), "LineStyle"))) return true; }
             catch { }
             return false;
         }
@@ -491,7 +491,7 @@ namespace EffTest
 
         public bool ParaBorder(Dictionary<string, object> c, out string note)
         {
-            note = ""; List<int> paras = XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1));
+            note = ""; List<int> paras = CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1));
             foreach (int n in paras)
             {
                 object p = Para(n);
@@ -557,15 +557,15 @@ namespace EffTest
                 case "engrave": ok = FlagOn(rng, "Engrave", value); break;
                 case "underline":
                     int u = Com.I(Com.Get(f, "Underline")); string want = Convert.ToString(value ?? "single");
-                    ok = want == "any" ? (u != 0 && u != int.MinValue && u != 9999999) : (u == XU.UnderlineCode(want));
+                    ok = want == "any" ? (u != 0 && u != int.MinValue && u != 9999999) : (u == CheckHelpers.UnderlineCode(want));
                     break;
-                case "size": ok = XU.Num(Com.Get(f, "Size"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .06); break;
-                case "position": ok = XU.Num(Com.Get(f, "Position"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .3); break;
-                case "spacing": ok = XU.Num(Com.Get(f, "Spacing"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .3); break;
-                case "scaling": ok = XU.Num(Com.Get(f, "Scaling"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .5); break;
+                case "size": ok = CheckHelpers.Num(Com.Get(f, "Size"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .06); break;
+                case "position": ok = CheckHelpers.Num(Com.Get(f, "Position"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .3); break;
+                case "spacing": ok = CheckHelpers.Num(Com.Get(f, "Spacing"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .3); break;
+                case "scaling": ok = CheckHelpers.Num(Com.Get(f, "Scaling"), Convert.ToDouble(value, CultureInfo.InvariantCulture), .5); break;
                 case "name": ok = string.Equals(Convert.ToString(Com.Get(f, "Name")), Convert.ToString(value), StringComparison.OrdinalIgnoreCase); break;
-                case "color": ok = ColorX.Is(Com.I(Com.Get(f, "Color")), Convert.ToString(value)); break;
-                case "highlight": ok = Com.I(Com.Get(rng, "HighlightColorIndex")) == XU.HighlightCode(Convert.ToString(value)); break;
+                case "color": ok = ColorNames.Is(Com.I(Com.Get(f, "Color")), Convert.ToString(value)); break;
+                case "highlight": ok = Com.I(Com.Get(rng, "HighlightColorIndex")) == CheckHelpers.HighlightCode(Convert.ToString(value)); break;
                 default: throw new Exception("unknown effect " + prop);
             }
             if (!ok) note = prop + " is not set correctly";
@@ -697,7 +697,7 @@ namespace EffTest
         public bool ParaFx(Dictionary<string, object> c, out string note)
         {
             note = "";
-            List<int> paras = XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1));
+            List<int> paras = CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1));
             foreach (int n in paras)
             {
                 string err;
@@ -713,7 +713,7 @@ namespace EffTest
         object LocateWord(int s, int at, string word)
         {
             object r = Com.Call(doc, "Range", s + at, s + at + word.Length);
-            string got = XU.Canon(Convert.ToString(Com.Get(r, "Text")));
+            string got = CheckHelpers.Canon(Convert.ToString(Com.Get(r, "Text")));
             if (got == word) return r;
             // the offset may land a few letters off the word: search around it
             for (int off = 1; off <= 15; off++)
@@ -721,7 +721,7 @@ namespace EffTest
                 {
                     int pos = s + at + d * off; if (pos < 0) continue;
                     object rr = Com.Call(doc, "Range", pos, pos + word.Length);
-                    if (XU.Canon(Convert.ToString(Com.Get(rr, "Text"))) == word) return rr;
+                    if (CheckHelpers.Canon(Convert.ToString(Com.Get(rr, "Text"))) == word) return rr;
                 }
             SetupGuard.Log("word range mismatch: wanted " + word.Length + " letters, Word gave '" + got + "'");
             return r;
@@ -778,7 +778,7 @@ namespace EffTest
             {
                 object p = Para(n);
                 object rg = Com.Get(p, "Range");
-                string all = XU.Canon(Convert.ToString(Com.Get(rg, "Text")));
+                string all = CheckHelpers.Canon(Convert.ToString(Com.Get(rg, "Text")));
                 int s = Com.I(Com.Get(rg, "Start"));
                 int from = 0;
                 while (word.Length > 0)
@@ -805,7 +805,7 @@ namespace EffTest
                 List<object> hits = FindAll(p, rawWord, CaseOn, onlyFirst ? 1 : 60);
                 if (hits.Count == 0)
                 {
-                    string device = XU.Canon(rawWord);
+                    string device = CheckHelpers.Canon(rawWord);
                     if (device != rawWord) hits = FindAll(p, device, CaseOn, onlyFirst ? 1 : 60);
                 }
                 foreach (object h in hits)
@@ -835,7 +835,7 @@ namespace EffTest
             int found1 = 0, found2 = 0;
             string n1 = "", n2 = "";
             bool ok1 = false, ok2 = false;
-            try { ok1 = WordViaText(paras, XU.Canon(word), props, true, out found1, out n1); } catch (Exception e) { n1 = e.Message; }
+            try { ok1 = WordViaText(paras, CheckHelpers.Canon(word), props, true, out found1, out n1); } catch (Exception e) { n1 = e.Message; }
             if (ok1 && found1 >= 1) return true;
             try { ok2 = WordViaFind(paras, word, props, true, out found2, out n2); } catch (Exception e) { n2 = e.Message; }
             if (ok2 && found2 >= 1) return true;
@@ -848,7 +848,7 @@ namespace EffTest
         {
             note = "";
             string word = J.S(c, "word", "");
-            List<int> paras = XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1);
+            List<int> paras = CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1);
             List<object> props = J.L(c.ContainsKey("props") ? c["props"] : null);
             int minCount = (int)J.N(c, "min", 1);
             if (word.Length == 0) { note = "word not found"; return false; }
@@ -856,7 +856,7 @@ namespace EffTest
             int found1 = 0, found2 = 0;
             string n1 = "", n2 = "";
             bool ok1 = false, ok2 = false;
-            try { ok1 = WordViaText(paras, XU.Canon(word), props, false, out found1, out n1); } catch (Exception e) { n1 = e.Message; }
+            try { ok1 = WordViaText(paras, CheckHelpers.Canon(word), props, false, out found1, out n1); } catch (Exception e) { n1 = e.Message; }
             if (ok1 && found1 >= minCount) return true;
             try { ok2 = WordViaFind(paras, word, props, false, out found2, out n2); } catch (Exception e) { n2 = e.Message; }
             if (ok2 && found2 >= minCount) return true;
@@ -871,20 +871,20 @@ namespace EffTest
             note = "";
             string p = J.S(c, "prop", "spaceafter").ToLowerInvariant();
             double v = J.N(c, "value", 0);
-            foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1)))
+            foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, (int)J.N(c, "para", 1)))
             {
                 object f = Com.Get(Para(n), "Format");
                 bool ok;
                 switch (p)
                 {
-                    case "spaceafter": ok = XU.Num(Com.Get(f, "SpaceAfter"), v, .6); break;
-                    case "spacebefore": ok = XU.Num(Com.Get(f, "SpaceBefore"), v, .6); break;
-                    case "leftindent": ok = XU.Num(Com.Get(f, "LeftIndent"), v, 1.5); break;
-                    case "insideindent": ok = XU.Num(Com.Get(f, "LeftIndent"), v, 1.5); break; // mirror indents: inside = left on one-sided paper
-                    case "rightindent": ok = XU.Num(Com.Get(f, "RightIndent"), v, 1.5); break;
-                    case "firstline": ok = XU.Num(Com.Get(f, "FirstLineIndent"), v, 1.5); break;
-                    case "hanging": ok = XU.Num(Com.Get(f, "FirstLineIndent"), -v, 1.5) && XU.Num(Com.Get(f, "LeftIndent"), v, 1.5); break;
-                    case "align": ok = Com.I(Com.Get(f, "Alignment")) == XU.AlignCode(J.S(c, "text", "left")); break;
+                    case "spaceafter": ok = CheckHelpers.Num(Com.Get(f, "SpaceAfter"), v, .6); break;
+                    case "spacebefore": ok = CheckHelpers.Num(Com.Get(f, "SpaceBefore"), v, .6); break;
+                    case "leftindent": ok = CheckHelpers.Num(Com.Get(f, "LeftIndent"), v, 1.5); break;
+                    case "insideindent": ok = CheckHelpers.Num(Com.Get(f, "LeftIndent"), v, 1.5); break; // mirror indents: inside = left on one-sided paper
+                    case "rightindent": ok = CheckHelpers.Num(Com.Get(f, "RightIndent"), v, 1.5); break;
+                    case "firstline": ok = CheckHelpers.Num(Com.Get(f, "FirstLineIndent"), v, 1.5); break;
+                    case "hanging": ok = CheckHelpers.Num(Com.Get(f, "FirstLineIndent"), -v, 1.5) && CheckHelpers.Num(Com.Get(f, "LeftIndent"), v, 1.5); break;
+                    case "align": ok = Com.I(Com.Get(f, "Alignment")) == CheckHelpers.AlignCode(J.S(c, "text", "left")); break;
                     case "linespacing":
                         int rule = Com.I(Com.Get(f, "LineSpacingRule")); double ls = Com.D(Com.Get(f, "LineSpacing"));
                         if (Math.Abs(v - 1.5) < .001) ok = rule == 1 || (rule == 5 && Math.Abs(ls - 18) < .4);
@@ -894,9 +894,9 @@ namespace EffTest
                         break;
                     case "shading":
                         string want = J.S(c, "text", "any");
-                        ok = ColorX.Is(Com.I(Com.Get(Com.Get(Para(n), "Shading"), "BackgroundPatternColor")), want);
+                        ok = ColorNames.Is(Com.I(Com.Get(Com.Get(Para(n), "Shading"), "BackgroundPatternColor")), want);
                         // the shade may have been put on the letters instead of the paragraph mark
-                        if (!ok) try { ok = ColorX.Is(Com.I(Com.Get(Com.Get(TextRange(Para(n)), "Shading"), "BackgroundPatternColor")), want); } catch { }
+                        if (!ok) try { ok = ColorNames.Is(Com.I(Com.Get(Com.Get(TextRange(Para(n)), "Shading"), "BackgroundPatternColor")), want); } catch { }
                         break;
                     default: throw new Exception("unknown paragraph property " + p);
                 }
@@ -908,11 +908,11 @@ namespace EffTest
         public bool ParaNoBorder(Dictionary<string, object> c, out string note)
         {
             note = "";
-            foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
+            foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
             {
                 object b = Com.Get(Para(n), "Borders");
                 foreach (int side in new int[] { -1, -2, -3, -4 })
-                    if (XU.HasLine(Com.Get(Com.Call(b, "Item", side), "LineStyle")))
+                    if (CheckHelpers.HasLine(Com.Get(Com.Call(b, "Item", side), "LineStyle")))
                     { note = "paragraph " + n + " still has a border"; return false; }
             }
             return true;
@@ -920,7 +920,7 @@ namespace EffTest
         public bool ParaNoShading(Dictionary<string, object> c, out string note)
         {
             note = "";
-            foreach (int n in XU.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
+            foreach (int n in CheckHelpers.Ints(c.ContainsKey("paras") ? c["paras"] : null, 1))
             {
                 int col = Com.I(Com.Get(Com.Get(Para(n), "Shading"), "BackgroundPatternColor"));
                 if (col != -16777216 && col != 16777215)   // automatic or white
@@ -937,8 +937,8 @@ namespace EffTest
             note = "";
             object t = Table();
             int cols = Com.I(Com.Get(Com.Get(t, "Columns"), "Count"));
-            int want = XU.AlignCode(J.S(c, "value", "center"));
-            foreach (int r in XU.Ints(c.ContainsKey("rows") ? c["rows"] : null, 1))
+            int want = CheckHelpers.AlignCode(J.S(c, "value", "center"));
+            foreach (int r in CheckHelpers.Ints(c.ContainsKey("rows") ? c["rows"] : null, 1))
                 for (int cod = 1; cod <= cols; cod++)
                 {
                     object cell = Com.Call(t, "Cell", r, cod);
@@ -952,7 +952,7 @@ namespace EffTest
         {
             note = "";
             int a = Com.I(Com.Get(Com.Get(Table(), "Rows"), "Alignment"));
-            bool ok = a == XU.AlignCode(J.S(c, "value", "center"));
+            bool ok = a == CheckHelpers.AlignCode(J.S(c, "value", "center"));
             note = ok ? "" : "table is not aligned correctly"; return ok;
         }
 
@@ -961,12 +961,12 @@ namespace EffTest
             note = "";
             object t = Table();
             int rows = Com.I(Com.Get(Com.Get(t, "Rows"), "Count"));
-            foreach (int col in XU.Ints(c.ContainsKey("cols") ? c["cols"] : null, 1))
+            foreach (int col in CheckHelpers.Ints(c.ContainsKey("cols") ? c["cols"] : null, 1))
                 for (int r = 1; r <= rows; r++)
                 {
                     int bg = Com.I(Com.Get(Com.Get(Com.Call(t, "Cell", r, col), "Shading"), "BackgroundPatternColor"));
                     if (bg < 0) { note = "column " + col + ", row " + r + ": no shading"; return false; }
-                    if (!ColorX.Is(bg, J.S(c, "color", "any"))) { note = "column " + col + ", row " + r + ": wrong colour"; return false; }
+                    if (!ColorNames.Is(bg, J.S(c, "color", "any"))) { note = "column " + col + ", row " + r + ": wrong colour"; return false; }
                 }
             return true;
         }
@@ -976,8 +976,8 @@ namespace EffTest
             note = "";
             object t = Table();
             int rows = Com.I(Com.Get(Com.Get(t, "Rows"), "Count")), cols = Com.I(Com.Get(Com.Get(t, "Columns"), "Count"));
-            List<int> rs = c.ContainsKey("rows") ? XU.Ints(c["rows"], 1) : null;
-            List<int> cs = c.ContainsKey("cols") ? XU.Ints(c["cols"], 1) : null;
+            List<int> rs = c.ContainsKey("rows") ? CheckHelpers.Ints(c["rows"], 1) : null;
+            List<int> cs = c.ContainsKey("cols") ? CheckHelpers.Ints(c["cols"], 1) : null;
             for (int r = 1; r <= rows; r++)
                 for (int cod = 1; cod <= cols; cod++)
                 {

@@ -88,7 +88,7 @@ public static class WordXml {
     if (string.IsNullOrEmpty(color) || color == "any") return true;
     int want = HexToBgr(Attr(m.Value, "color"));
     // A missing or non-hex w:color gives -1 and fails any specific colour request.
-    return want >= 0 && ColorX.Is(want, color);
+    return want >= 0 && ColorNames.Is(want, color);
   }
 
   // <w14:glow ...> inside <w:rPr>; only presence matters.

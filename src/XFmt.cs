@@ -4,7 +4,7 @@
  * Ok works on the first format section, through FirstSection and Norm, with help from Decimals,
  * HasCurrencySymbol and IsAccountingLike. Sample writes formats that Ok accepts for the same kind.
  * HasFn, HfOk and Col check formula text, header strings and colours, and Col and Bgr pass colour
- * names they don't list to ColorX.
+ * names they don't list to ColorNames.
  */
 using System;
 using System.Collections.Generic;
@@ -173,7 +173,7 @@ namespace EffTest {
             if(bgr<0) return false;
             // The low byte is red and the high byte is blue: 255 gives r=255, g=0, b=0.
             int r=bgr&255, g=(bgr>>8)&255, b=(bgr>>16)&255;
-            double hue,sat,val; ColorX.Hsv(r,g,b,out hue,out sat,out val);
+            double hue,sat,val; ColorNames.Hsv(r,g,b,out hue,out sat,out val);
             switch((name??"").ToLowerInvariant()) {
             case "white":     return r>=250 && g>=250 && b>=250;
             case "lightgray":
@@ -183,12 +183,12 @@ namespace EffTest {
             // Hue wraps around 0, so red covers both ≤15 and ≥340.
             case "lightred":  return (hue<=15 || hue>=340) && sat>=0.08 && sat<=0.6 && val>=0.85;
             case "darkred2":  return (hue<=12 || hue>=348) && sat>=0.6 && val>=0.3 && val<=0.82;
-            default:          return ColorX.Is(bgr,name);
+            default:          return ColorNames.Is(bgr,name);
             }
         }
         /// <summary>
         /// Gives one BGR value for each name that Col handles itself, and passes other names to
-        /// ColorX.Bgr.
+        /// ColorNames.Bgr.
         /// </summary>
         public static int Bgr(string name) {
             switch((name??"").ToLowerInvariant()) {
@@ -197,7 +197,7 @@ namespace EffTest {
             case "lightgrey": return 14277081;
             case "lightred":  return 13551615;
             case "darkred2":  return 393372;
-            default:          return ColorX.Bgr(name);
+            default:          return ColorNames.Bgr(name);
             }
         }
     }

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace EffTest
 {
-    internal static class ColorX
+    internal static class ColorNames
     {
         public static void Hsv(int r, int g, int b, out double hue, out double sat, out double v)
         {
@@ -147,7 +147,7 @@ namespace EffTest
     }
 
     // Shared helpers for the Excel checker and the Word "extra" checks.
-    internal static class XU
+    internal static class CheckHelpers
     {
         public static bool Num(object v, double want, double tol)
         {
