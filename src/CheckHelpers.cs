@@ -118,7 +118,7 @@ namespace EffTest
                         {
                             string key = v + "|" + n;
                             if (!saved.ContainsKey(key)) saved[key] = k.GetValue(n);
-                            k.SetValue(n, n == "DisableHardwareAcceleration" ? (object)0 : 1, Microsoft.Win32.RegistryValueKind.DWord);
+                            k.SetValue(n, n == "DisableHardwareAcceleration" ? 0 : 1, Microsoft.Win32.RegistryValueKind.DWord);
                         }
                     }
                 }
@@ -224,7 +224,7 @@ namespace EffTest
                 case "brightgreen": return 4;
                 case "pink": return 5;
                 case "red": return 6;
-                case "yellow": return 7;
+                case "yellow": return Com.wdYellow;
                 case "darkblue": return 9;
                 case "teal": return 10;
                 case "green": return 11;

@@ -43,7 +43,7 @@ public static class WordSetup {
                 foreach (int n in CheckHelpers.Ints(op.ContainsKey("paras") ? op["paras"] : null, 1)) {
                     dynamic para = Com.Call(Com.Get(doc, "Paragraphs"), "Item", n);
                     dynamic borders = Com.Get(para, "Borders");
-                    int[] sides = { -1, -2, -3, -4 };   /* top, left, bottom, right */
+                    int[] sides = { Com.wdBorderTop, Com.wdBorderLeft, Com.wdBorderBottom, Com.wdBorderRight };
                     foreach (int s in sides) {
                         dynamic b = Com.Call(borders, "Item", s);
                         Com.Set(b, "LineStyle", 1);
@@ -62,7 +62,7 @@ public static class WordSetup {
             }
             case "page_border": {
                 dynamic borders = Com.Get(sec, "Borders");
-                int[] sides = { -1, -2, -3, -4 };
+                int[] sides = { Com.wdBorderTop, Com.wdBorderLeft, Com.wdBorderBottom, Com.wdBorderRight };
                 foreach (int s in sides) {
                     dynamic b = Com.Call(borders, "Item", s);
                     Com.Set(b, "LineStyle", 1);
@@ -184,7 +184,7 @@ public static class FontInstaller {
     }
 }
 
-/* ---------------- ACTIVATI ON FORM ---------------- */
+/* ---------------- ACTIVATION FORM ---------------- */
 
 public class ActivationForm : Form {
     TextBox txtKey;

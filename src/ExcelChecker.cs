@@ -155,10 +155,10 @@ namespace EffTest
                         {
                             int iv = Com.I(got);
                             bool on = iv != -4142 && iv != int.MinValue;
-                            object expect = r.ContainsKey("value") ? r["value"] : (object)true;
+                            object expect = r.ContainsKey("value") ? r["value"] : true;
                             return expect is bool && on == (bool)expect;
                         }
-                        bool ok = Chk.MatchValue(got, r.ContainsKey("value") ? r["value"] : (object)true, false);
+                        bool ok = Chk.MatchValue(got, r.ContainsKey("value") ? r["value"] : true, false);
                         if (!ok) n = "wrong " + prop;
                         return ok;
                     }, out note);

@@ -496,7 +496,7 @@ namespace EffTest {
       if (J.Has(c, "orient")) {
         string v = J.S(c, "orient", "0");
         // Non-vertical angles are truncated to int before being written, so "45.7" becomes 45.
-        Com.Set(al, "Orientation", v == "vertical" ? -4166 : (object)(int)Convert.ToDouble(v, CultureInfo.InvariantCulture));
+        Com.Set(al, "Orientation", v == "vertical" ? -4166 : (int)Convert.ToDouble(v, CultureInfo.InvariantCulture));
       }
     }
 

@@ -316,16 +316,16 @@ namespace EffTest
             // kind is checked as a single underline.
             switch ((s ?? "single").ToLowerInvariant())
             {
-                case "words": return 2;             // wdUnderlineWords
-                case "double": return 3;
-                case "dotted": return 4;
-                case "thick": return 6;
-                case "dash": return 7;
+                case "words": return Com.wdUnderlineWords;
+                case "double": return Com.wdUnderlineDouble;
+                case "dotted": return Com.wdUnderlineDotted;
+                case "thick": return Com.wdUnderlineThick;
+                case "dash": return Com.wdUnderlineDash;
                 case "dotdash": return 9;
                 case "dotdotdash": return 10;
-                case "wave": return 11;
+                case "wave": return Com.wdUnderlineWavy;
                 case "wavedouble": return 43;
-                default: return 1;                  // wdUnderlineSingle
+                default: return Com.wdUnderlineSingle;
             }
         }
 
@@ -447,7 +447,7 @@ namespace EffTest
                 // value means true, so {"prop":"italic"} asks for italic to be on.
                 var p = J.D(o);
                 string n;
-                if (!Prop(rng, J.S(p, "prop", "bold"), p.ContainsKey("value") ? p["value"] : (object)true, out n))
+                if (!Prop(rng, J.S(p, "prop", "bold"), p.ContainsKey("value") ? p["value"] : true, out n))
                 {
                     // Checking stops at the first failing property, and its note is passed up; an
                     // empty list passes.
@@ -1273,7 +1273,7 @@ namespace EffTest
         private object Table() { return Com.Call(Com.Get(doc, "Tables"), "Item", 1); }
 
         // a cell range minus its end-of-cell mark
-        private object Trim1(object r)
+        private object TrimCellMark(object r)
         {
             int s = Com.I(Com.Get(r, "Start")), e = Com.I(Com.Get(r, "End"));
             // The last character is dropped, and Math.Max keeps an empty cell's range from
@@ -1324,7 +1324,7 @@ namespace EffTest
                     string why;
                     // Character properties are read from the cell range minus its end-of-cell
                     // mark; the alignment below uses the full cell range.
-                    if (props.Count > 0 && !Props(Trim1(Com.Get(cell, "Range")), props, out why))
+                    if (props.Count > 0 && !Props(TrimCellMark(Com.Get(cell, "Range")), props, out why))
                     { note = where + why; return false; }
                     if (J.Has(c, "align"))
                     {

@@ -241,7 +241,7 @@ public class WordChecker : IChecker {
         string prop = J.S(c, "prop", "bold");
         bool isUnderline;
         object actual = FontProp(rng, prop, out isUnderline);
-        object want = c.ContainsKey("value") ? c["value"] : (object)true;
+        object want = c.ContainsKey("value") ? c["value"] : true;
         bool ok = Chk.MatchValue(actual, want, isUnderline);
         if (!ok) {
             try {
@@ -391,7 +391,7 @@ public class WordChecker : IChecker {
     }
 
     static int AlignCode(string s) {
-        switch (s.ToLowerInvariant()) { case "center": case "centre": return 1; case "right": return 2; case "justify": return 3; default: return 0; }
+        switch (s.ToLowerInvariant()) { case "center": case "centre": return Com.wdAlignCenter; case "right": return Com.wdAlignRight; case "justify": return Com.wdAlignJustify; default: return Com.wdAlignLeft; }
     }
 
     bool TableFont(Dictionary<string, object> c, string type, out string note) {

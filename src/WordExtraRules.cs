@@ -661,7 +661,7 @@ namespace EffTest
                 foreach (object pp in props)
                 {
                     Dictionary<string, object> one = J.D(pp);
-                    if (!Fx(run, J.S(one, "prop", "bold"), one.ContainsKey("value") ? one["value"] : (object)true, out note))
+                    if (!Fx(run, J.S(one, "prop", "bold"), one.ContainsKey("value") ? one["value"] : true, out note))
                         return false;
                 }
             return true;
@@ -702,7 +702,7 @@ namespace EffTest
             {
                 string err;
                 object rg = TextRange(Para(n));
-                if (!Fx(rg, J.S(c, "prop", "bold"), c.ContainsKey("value") ? c["value"] : (object)true, out err))
+                if (!Fx(rg, J.S(c, "prop", "bold"), c.ContainsKey("value") ? c["value"] : true, out err))
                 { note = "paragraph " + n + ": " + err; return false; }
             }
             return true;
@@ -985,7 +985,7 @@ namespace EffTest
                     if (cs != null && !cs.Contains(cod)) continue;
                     object cell = Trim(Com.Get(Com.Call(t, "Cell", r, cod), "Range"));
                     string err;
-                    if (!Fx(cell, J.S(c, "prop", "bold"), c.ContainsKey("value") ? c["value"] : (object)true, out err))
+                    if (!Fx(cell, J.S(c, "prop", "bold"), c.ContainsKey("value") ? c["value"] : true, out err))
                     { note = "row " + r + ", column " + cod + ": " + err; return false; }
                 }
             return true;
