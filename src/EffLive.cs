@@ -689,7 +689,7 @@ namespace EffTest
             // Without a me entry, the header says there is no result instead of showing a rank.
             string line = me == null ? "You have no result in this test."
                 : "Your rank: " + J.N(me, "r").ToString("0") + " of " + J.N(p, "total").ToString("0")
-                  + "     Word: " + Mk(me, "w") + "     Excel: " + Mk(me, "e") + "     Total: " + Mk(me, "t");
+                  + "     Word: " + Mark(me, "w") + "     Excel: " + Mark(me, "e") + "     Total: " + Mark(me, "t");
             Label l2 = Theme.MakeLabel(line, 11, Theme.Good, true);
             l2.Location = new Point(22, 50);
             head.Controls.Add(l2);
@@ -736,9 +736,9 @@ namespace EffTest
                 ListViewItem it = new ListViewItem(J.N(d, "r").ToString("0"));
                 it.SubItems.Add(J.S(d, "name"));
                 it.SubItems.Add(J.S(d, "roll"));
-                it.SubItems.Add(Mk(d, "w"));
-                it.SubItems.Add(Mk(d, "e"));
-                it.SubItems.Add(Mk(d, "t"));
+                it.SubItems.Add(Mark(d, "w"));
+                it.SubItems.Add(Mark(d, "e"));
+                it.SubItems.Add(Mark(d, "t"));
                 lv.Items.Add(it);
             }
             Controls.Add(lv);
@@ -751,7 +751,7 @@ namespace EffTest
         /// Formats a mark with at most two decimals and a dot separator: 12.5 stays 12.5, 12.0
         /// becomes 12 and 7.456 becomes 7.46. A key for which J.Has is false shows a dash.
         /// </summary>
-        static string Mk(Dictionary<string, object> d, string k)
+        static string Mark(Dictionary<string, object> d, string k)
         {
             return J.Has(d, k) ? J.N(d, k).ToString("0.##", CultureInfo.InvariantCulture) : "-";
         }
@@ -797,7 +797,7 @@ namespace EffTest
                 Label nm = Theme.MakeLabel(names[i], 12, Theme.Text);
                 nm.Location = new Point(16, 11);
                 row.Controls.Add(nm);
-                Label v = Theme.MakeLabel(done ? Fm(sc[i]) + "  out of  " + Fm(mx[i]) : "-",
+                Label v = Theme.MakeLabel(done ? Fmt(sc[i]) + "  out of  " + Fmt(mx[i]) : "-",
                                         12.5f, done ? Theme.Good : Theme.Muted, true);
                 v.Location = new Point(300, 10);
                 row.Controls.Add(v);
@@ -811,7 +811,7 @@ namespace EffTest
             Label tl = Theme.MakeLabel("TOTAL  (whole exam)", 13, Color.White, true);
             tl.Location = new Point(16, 15);
             tr.Controls.Add(tl);
-            Label tv = Theme.MakeLabel(Fm(tot) + "  out of  " + Fm(totMax), 15, Color.White, true);
+            Label tv = Theme.MakeLabel(Fmt(tot) + "  out of  " + Fmt(totMax), 15, Color.White, true);
             tv.Location = new Point(300, 14);
             tr.Controls.Add(tv);
             // Leaves room for the 56-pixel total bar before the note.
@@ -832,6 +832,6 @@ namespace EffTest
         /// Same format as Mk in LiveResultsForm: at most two decimals and an invariant dot, so 40.0
         /// shows as 40.
         /// </summary>
-        static string Fm(double d) { return d.ToString("0.##", CultureInfo.InvariantCulture); }
+        static string Fmt(double d) { return d.ToString("0.##", CultureInfo.InvariantCulture); }
     }
 }

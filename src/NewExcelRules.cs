@@ -233,7 +233,7 @@ namespace EffTest {
         } else if (prop == "name") {
           ok = string.Equals(Convert.ToString(Com.Get(f, "Name")), J.S(c, "value", ""), StringComparison.OrdinalIgnoreCase);
         } else if (prop == "color") {
-          ok = XFmt.Col(Com.I(Com.Get(f, "Color")), J.S(c, "value", "red"));
+          ok = XFmt.ColorOk(Com.I(Com.Get(f, "Color")), J.S(c, "value", "red"));
         } else {
           // An unknown property throws instead of returning a note, so it reaches the caller as an
           // exception.
@@ -257,7 +257,7 @@ namespace EffTest {
         case "normal":       Com.Set(f, "Bold", false); Com.Set(f, "Italic", false); break;
         case "size":         Com.Set(f, "Size", J.N(c, "value", 11)); break;
         case "name":         Com.Set(f, "Name", J.S(c, "value", "Calibri")); break;
-        // The same colour word that XFmt.Col checks is turned into an Excel colour value by
+        // The same colour word that XFmt.ColorOk checks is turned into an Excel colour value by
         // XFmt.Bgr.
         case "color":        Com.Set(f, "Color", XFmt.Bgr(J.S(c, "value", "red"))); break;
       }
@@ -302,7 +302,7 @@ namespace EffTest {
         // A cell with the no-fill index fails before its colour is compared, so a colour that
         // merely matches the empty value does not pass.
         if (idx == -4142) { note = a + ": no fill colour"; return false; }
-        if (!XFmt.Col(cl, col)) { note = a + ": wrong fill colour"; return false; }
+        if (!XFmt.ColorOk(cl, col)) { note = a + ": wrong fill colour"; return false; }
       }
       return true;
     }
@@ -349,7 +349,7 @@ namespace EffTest {
       // Colour is compared only after the style test passed and never for "none", so a missing
       // border is reported as a style failure.
       if (ok && color.Length > 0 && want != "none")
-        ok = XFmt.Col(Com.I(Com.Get(b, "Color")), color);
+        ok = XFmt.ColorOk(Com.I(Com.Get(b, "Color")), color);
       return ok;
     }
 
@@ -855,8 +855,8 @@ namespace EffTest {
           // AppliesTo must equal the cells text exactly, so a rule covering a larger or split
           // range does not match.
           if (at != cell) continue;
-          if (J.Has(c, "fill") && !XFmt.Col(Com.I(Com.Get(Com.Get(f, "Interior"), "Color")), J.S(c, "fill", "lightred"))) continue;
-          if (J.Has(c, "font") && !XFmt.Col(Com.I(Com.Get(Com.Get(f, "Font"), "Color")), J.S(c, "font", "darkred2"))) continue;
+          if (J.Has(c, "fill") && !XFmt.ColorOk(Com.I(Com.Get(Com.Get(f, "Interior"), "Color")), J.S(c, "fill", "lightred"))) continue;
+          if (J.Has(c, "font") && !XFmt.ColorOk(Com.I(Com.Get(Com.Get(f, "Font"), "Color")), J.S(c, "font", "darkred2"))) continue;
           return true;
         } catch { }
       }

@@ -3,7 +3,7 @@
  * reading what it displays rather than its exact code, and builds a sample format for each kind.
  * Ok works on the first format section, through FirstSection and Norm, with help from Decimals,
  * HasCurrencySymbol and IsAccountingLike. Sample writes formats that Ok accepts for the same kind.
- * HasFn, HfOk and Col check formula text, header strings and colours, and Col and Bgr pass colour
+ * HasFn, HfOk and ColorOk check formula text, header strings and colours, and ColorOk and Bgr pass colour
  * names they don't list to ColorNames.
  */
 using System;
@@ -168,7 +168,7 @@ namespace EffTest {
         }
 
         // Color by semantic category rather than exact standard shade, so a learner's darker/lighter red or gray still passes.
-        public static bool Col(int bgr, string name) {
+        public static bool ColorOk(int bgr, string name) {
             // Negative values fail for every name.
             if(bgr<0) return false;
             // The low byte is red and the high byte is blue: 255 gives r=255, g=0, b=0.
@@ -187,7 +187,7 @@ namespace EffTest {
             }
         }
         /// <summary>
-        /// Gives one BGR value for each name that Col handles itself, and passes other names to
+        /// Gives one BGR value for each name that ColorOk handles itself, and passes other names to
         /// ColorNames.Bgr.
         /// </summary>
         public static int Bgr(string name) {
